@@ -4,7 +4,6 @@ using NinjaTrader.NinjaScript;
 using NinjaTrader.Code;
 using NinjaTrader.Cbi;
 using NinjaTrader.Gui;
-using NinjaTrader.Gui.Chart;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Collections.ObjectModel;// Add for ObservableCollection

@@ -9,7 +9,6 @@ using NinjaTrader.Gui;
 using NinjaTrader.Gui.Tools;  
 using NinjaTrader.NinjaScript;  
 using System.Windows;  
-using NinjaTrader.Core.Constants;  
 using System.Windows.Controls;  
 using System.Xml.Linq;  
 using NorviRa;

@@ -14,18 +14,12 @@ namespace NorviRa
     using System.Windows.Media.Animation;
     using System.Windows.Shapes;
     using NinjaTrader.Cbi;
-    using NinjaTrader.Data;
     using NinjaTrader.Gui;
-    using NinjaTrader.Gui.Chart;
-    using NinjaTrader.Gui.SuperDom;
     using NinjaTrader.Gui.NinjaScript;
     using NinjaTrader.Gui.Tools;
-    using static NinjaTrader.Gui.Tools.StatisticsQuery;
     using NinjaTrader.NinjaScript;
-    using NinjaTrader.NinjaScript.AddOns;
     using NinjaTrader.Code;
     using NinjaTrader.Core;
-    using NinjaTrader.Core.FloatingPoint;
 
     /// <summary>
     /// Interaction logic for StatusBoxAddOn.xaml

@@ -1,0 +1,38 @@
+// Stand-in for NinjaTrader 8 (the host platform, which can't be had here): the base of an add-on.
+// Its licence server always refuses.
+using System.Windows;
+using NinjaTrader.Code;
+
+namespace NinjaTrader.NinjaScript
+{
+	public enum PrintTo { OutputTab1 }
+
+	public enum State { SetDefaults, Configure, Terminated }
+
+	public abstract class AddOnBase
+	{
+		private string licenseVendor;
+		private string licenseProduct;
+
+		public string Name { get; set; }
+		public string Description { get; set; }
+		public State State { get; private set; }
+
+		protected virtual void OnStateChange() { }
+		protected virtual void OnWindowCreated(Window window) { }
+		protected virtual void OnWindowDestroyed(Window window) { }
+
+		protected void VendorLicense(string vendor, string product, string url, string email, object options)
+		{
+			licenseVendor = vendor;
+			licenseProduct = product;
+		}
+
+		// Stands in for the licence server, which refuses every licence.
+		public bool VerifyVendorLicense()
+		{
+			Output.Process("Vendor licence refused: " + licenseProduct + " of " + licenseVendor, PrintTo.OutputTab1);
+			return false;
+		}
+	}
+}
