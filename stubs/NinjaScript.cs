@@ -1,5 +1,7 @@
-// Stand-in for NinjaTrader 8 (the host platform, which can't be had here): the base of an add-on.
-// Its licence server always refuses.
+// Stand-in for NinjaTrader 8 (the host platform, which can't be had here): the base of an add-on,
+// with the platform's side that moves it through its states and hands it windows. Its licence
+// server always refuses, so an add-on that declares a vendor licence goes no further than
+// State.SetDefaults and is handed no window.
 using System.Windows;
 using NinjaTrader.Code;
 
@@ -34,5 +36,29 @@ namespace NinjaTrader.NinjaScript
 			Output.Process("Vendor licence refused: " + licenseProduct + " of " + licenseVendor, PrintTo.OutputTab1);
 			return false;
 		}
+
+		#region The platform's side
+		public void SetState(State state)
+		{
+			if (state != State.SetDefaults && !IsLicensed())
+				return;
+			State = state;
+			OnStateChange();
+		}
+
+		public void WindowCreated(Window window)
+		{
+			if (IsLicensed())
+				OnWindowCreated(window);
+		}
+
+		public void WindowDestroyed(Window window)
+		{
+			if (IsLicensed())
+				OnWindowDestroyed(window);
+		}
+
+		private bool IsLicensed() => licenseProduct == null || VerifyVendorLicense();
+		#endregion
 	}
 }
