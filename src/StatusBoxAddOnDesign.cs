@@ -4,6 +4,7 @@ namespace NorviRa
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Diagnostics;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Windows;
@@ -107,10 +108,10 @@ namespace NorviRa
                         returnList.Add(new Acct()
                         {
                             account = new Account() { Name = values[0] },
-                            uap = Convert.ToDouble(values[1]),
-                            udd = Convert.ToDouble(values[2]),
-                            rap = Convert.ToDouble(values[3]),
-                            rdd = Convert.ToDouble(values[4])
+                            uap = Convert.ToDouble(values[1], CultureInfo.InvariantCulture),
+                            udd = Convert.ToDouble(values[2], CultureInfo.InvariantCulture),
+                            rap = Convert.ToDouble(values[3], CultureInfo.InvariantCulture),
+                            rdd = Convert.ToDouble(values[4], CultureInfo.InvariantCulture)
                         });
                     }
                     catch (Exception e)
@@ -257,9 +258,16 @@ namespace NorviRa
                 }
                 else
                 {
-                    SetAccountNumericalValues(true);
-                    WriteDataAcctApData(true);
-                    statusBoxAddOnWindowCurrent.Close();
+                    try
+                    {
+                        SetAccountNumericalValues(true);
+                        WriteDataAcctApData(true);
+                        statusBoxAddOnWindowCurrent.Close();
+                    }
+                    catch (Exception ex)
+                    {
+                        LogException(ex, "OnButtonClick");
+                    }
                 }
             }
         }
@@ -418,9 +426,9 @@ namespace NorviRa
                 {
                     sw.WriteLine("MaxMarginLimit,AccountMargin,StartingBalance");
 
-                    sw.WriteLine(_AccountNumericalValues.MaxMarginLimitV.ToString() + "," +
-                                _AccountNumericalValues.AccountMarginV.ToString() + "," +
-                                _AccountNumericalValues.StartingBalanceV.ToString());
+                    sw.WriteLine(_AccountNumericalValues.MaxMarginLimitV.ToString(CultureInfo.InvariantCulture) + "," +
+                                _AccountNumericalValues.AccountMarginV.ToString(CultureInfo.InvariantCulture) + "," +
+                                _AccountNumericalValues.StartingBalanceV.ToString(CultureInfo.InvariantCulture));
                 }
             }
             catch(Exception ex)
@@ -441,9 +449,9 @@ namespace NorviRa
                         string[] values = sr.ReadLine().Split(',');
                         if (values[0].Equals("MaxMarginLimit")) continue;
 
-                        _AccountNumericalValues.MaxMarginLimitV = Convert.ToDouble(values[0]);
-                        _AccountNumericalValues.AccountMarginV = Convert.ToDouble(values[1]);
-                        _AccountNumericalValues.StartingBalanceV = Convert.ToDouble(values[2]);
+                        _AccountNumericalValues.MaxMarginLimitV = Convert.ToDouble(values[0], CultureInfo.InvariantCulture);
+                        _AccountNumericalValues.AccountMarginV = Convert.ToDouble(values[1], CultureInfo.InvariantCulture);
+                        _AccountNumericalValues.StartingBalanceV = Convert.ToDouble(values[2], CultureInfo.InvariantCulture);
 
                         break;
                     }
@@ -549,7 +557,7 @@ namespace NorviRa
                             lstAccounts.Add(acc.account.Name);
 
                             if (acc.account.Name == "Backtest") continue;
-                            sw.WriteLine(acc.account.Name + "," + acc.uap.ToString() + "," + (acc.udd.Equals(0) ? _AccountNumericalValues.AccountMarginV : acc.udd).ToString() + "," + acc.rap.ToString() + "," + (acc.rdd.Equals(0) ? _AccountNumericalValues.AccountMarginV : acc.rdd).ToString());
+                            sw.WriteLine(acc.account.Name + "," + acc.uap.ToString(CultureInfo.InvariantCulture) + "," + (acc.udd.Equals(0) ? _AccountNumericalValues.AccountMarginV : acc.udd).ToString(CultureInfo.InvariantCulture) + "," + acc.rap.ToString(CultureInfo.InvariantCulture) + "," + (acc.rdd.Equals(0) ? _AccountNumericalValues.AccountMarginV : acc.rdd).ToString(CultureInfo.InvariantCulture));
                         }
                     }
                 }
