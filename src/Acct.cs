@@ -126,7 +126,7 @@ namespace NorviRa
         #region Load Acct  
         public static ObservableCollection<Acct> LoadCollectionData()  
         {  
-            ObservableCollection<Acct> accountss = new ObservableCollection<Acct>();  
+            ObservableCollection<Acct> accounts = new ObservableCollection<Acct>();  
             List<String> activeAccounts = new List<String>();  
             foreach (KeyValuePair<Account, double> kvp in StatusBoxAddOnDesign.AcctApDict)  
             {  
@@ -139,7 +139,7 @@ namespace NorviRa
                 {
                     Acct thisAccountData =  
                         StatusBoxAddOnDesign.AcctAPDD.Find(a => a.AccountObj.Name.Equals(kvp.Key.Name)).AcctObj;  
-                    accountss.Add(new Acct  
+                    accounts.Add(new Acct  
                     {  
                         account = kvp.Key,  
                         uap = thisAccountData.uap,
@@ -155,7 +155,7 @@ namespace NorviRa
                     + ex.StackTrace, PrintTo.OutputTab1);  
                 }  
             }  
-            return accountss;  
+            return accounts;  
         }  
         #endregion
     }  

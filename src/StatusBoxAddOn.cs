@@ -40,10 +40,10 @@ namespace NinjaTrader.Gui.NinjaScript
                 {  
                         lock (Account.All)  
                         {  
-                                foreach(Account accntt in Account.All)  
+                                foreach(Account acct in Account.All)  
                                 {  
-                                        if (accntt != null)  
-                                                accntt.AccountItemUpdate += this.OnAccountItemUpdate;  
+                                        if (acct != null)  
+                                                acct.AccountItemUpdate += this.OnAccountItemUpdate;  
                                 }  
                         }  
                 }  

@@ -226,12 +226,12 @@ namespace NorviRa
         }
         private void SetButtonColor()
         {
-            bool flag = false;
+            bool isAnyAdjustment = false;
             foreach (Acct objItem in dataGrid.Items)
             {
                 if (!(objItem.apAdjustment.Equals(0)) || objItem.IsChecked)
                 {
-                    flag = true;
+                    isAnyAdjustment = true;
                     break;
                 }
                 else
@@ -240,7 +240,7 @@ namespace NorviRa
                 }
             }
             ExecuteButton.Background = new SolidColorBrush(Colors.Gray);
-            if (flag)
+            if (isAnyAdjustment)
                 ExecuteButton.Background = new SolidColorBrush(Colors.DarkGoldenrod);
         }
         private void OnButtonClick(object sender, System.Windows.RoutedEventArgs e)
@@ -293,13 +293,13 @@ namespace NorviRa
                     double ddAdjustment = 0;
                     bool isChecked = false;
 
-                    foreach (Acct items in dataGrid.Items)
+                    foreach (Acct item in dataGrid.Items)
                     {
-                        if (items.account.Name.Equals(kvp.Key.Name))
+                        if (item.account.Name.Equals(kvp.Key.Name))
                         {
-                            apAdjustment = items.apAdjustment;
-                            ddAdjustment = items.ddAdjustment;
-                            isChecked = items.IsChecked;
+                            apAdjustment = item.apAdjustment;
+                            ddAdjustment = item.ddAdjustment;
+                            isChecked = item.IsChecked;
                             break;
                         }
                     }
@@ -381,11 +381,11 @@ namespace NorviRa
                 AcctApDict = dictUpdatedValue;
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    foreach (Acct items in dataGrid.Items)
+                    foreach (Acct item in dataGrid.Items)
                     {
-                        items.apAdjustment = 0;
-                        items.ddAdjustment = 0;
-                        items.IsChecked = false;
+                        item.apAdjustment = 0;
+                        item.ddAdjustment = 0;
+                        item.IsChecked = false;
                     }
                 }));
             }
@@ -472,7 +472,7 @@ namespace NorviRa
                 if (!File.Exists(filePath)) fileExists = false;
 
                 bool isTradingValueChanged = false;
-                Account acc1 = null;
+                Account acct = null;
                 
                 foreach (Acct acc in LoadCollectionData())
                 {
@@ -480,16 +480,16 @@ namespace NorviRa
 
                     lock(Account.All)
                     {
-                        acc1 = Account.All.FirstOrDefault(a => a.Name.Equals(acc.account.Name));
+                        acct = Account.All.FirstOrDefault(a => a.Name.Equals(acc.account.Name));
                     }
 
                     double udd = acc.udd;
                     double rdd = acc.rdd;
 
                     Collection<Execution> exec = null;
-                    if (acc1 != null && !string.IsNullOrEmpty(acc1.Name))
+                    if (acct != null && !string.IsNullOrEmpty(acct.Name))
                     {
-                        exec = acc1.Executions;    
+                        exec = acct.Executions;    
                     }
                     
                     if (!acc.IsChecked && exec != null && exec.Count > 0)
@@ -501,7 +501,7 @@ namespace NorviRa
                             Trade trade = trades[trades.TradesCount - 1];
                             isProfitableTrade = trade.ProfitPercent >= 0;
                         }
-                        double currBalance = Math.Round(acc1.Get(AccountItem.NetLiquidation, Currency.UsDollar), 2);
+                        double currBalance = Math.Round(acct.Get(AccountItem.NetLiquidation, Currency.UsDollar), 2);
 
                         acc.udd = CalculateDD(acc.uap, currBalance,isProfitableTrade);
                         acc.rdd = CalculateDD(acc.rap, currBalance,isProfitableTrade);
@@ -509,13 +509,13 @@ namespace NorviRa
                     else if (acc.IsAPAdjusted)
                     {
                         double currBalance = 0;
-                        if (acc1 == null)
+                        if (acct == null)
                         {
                             AccountAPDD tempAcctAPDD = AcctAPDD.Find(a => a.AccountObj.Name.Equals(acc.account.Name));
                             currBalance = Math.Round(tempAcctAPDD.AccountObj.Get(AccountItem.NetLiquidation, Currency.UsDollar), 2);
                         }
                         else
-                            currBalance = Math.Round(acc1.Get(AccountItem.NetLiquidation, Currency.UsDollar), 2);
+                            currBalance = Math.Round(acct.Get(AccountItem.NetLiquidation, Currency.UsDollar), 2);
 
                         acc.udd= CalculateDDOnAdjustment(acc.uap, currBalance);
                         acc.rdd= CalculateDDOnAdjustment(acc.rap, currBalance);
