@@ -85,13 +85,10 @@ namespace NorviRa
 
         private List<Acct> ReadFromCSV()
         {
-            string folderPath = Globals.UserDataDir + System.IO.Path.DirectorySeparatorChar + "Status Box";
-            string fileName = "StatusBoxAddOn";
-
-            if (!Directory.Exists(folderPath) || !File.Exists(folderPath + System.IO.Path.DirectorySeparatorChar + fileName + ".csv")) return null;
+            if (!Directory.Exists(rcElvaliaTraderStatusBoxFolderPath) || !File.Exists(rcElvaliaTraderStatusBoxFolderPath + System.IO.Path.DirectorySeparatorChar + rcElvaliaStatusBoxFileName + ".csv")) return null;
 
             List<Acct> returnList = new List<Acct>();
-            using (StreamReader sr = new StreamReader(folderPath + System.IO.Path.DirectorySeparatorChar + fileName + ".csv"))
+            using (StreamReader sr = new StreamReader(rcElvaliaTraderStatusBoxFolderPath + System.IO.Path.DirectorySeparatorChar + rcElvaliaStatusBoxFileName + ".csv"))
             {
                 while (!sr.EndOfStream)
                 {
@@ -168,10 +165,9 @@ namespace NorviRa
         }
         public void OnConnectionStatusUpdate(object sender, NinjaTrader.Cbi.ConnectionStatusEventArgs e)
         {
-            NinjaTrader.Cbi.ConnectionStatusEventArgs evConnectionStatus = e;
             try
             {
-                if (evConnectionStatus.Status == ConnectionStatus.Disconnected)
+                if (e.Status == ConnectionStatus.Disconnected)
                 {
                     if (!isFirstConnection) return;
 
@@ -208,7 +204,7 @@ namespace NorviRa
                     isFirstConnection = false;
                     return;
                 }
-                if (evConnectionStatus.Status == ConnectionStatus.Connected)
+                if (e.Status == ConnectionStatus.Connected)
                 {
                     isFirstConnection = true;
                     this.Dispatcher.BeginInvoke(new Action(() =>
