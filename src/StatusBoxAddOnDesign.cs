@@ -85,10 +85,11 @@ namespace NorviRa
 
         private List<Acct> ReadFromCSV()
         {
-            if (!Directory.Exists(rcElvaliaTraderStatusBoxFolderPath) || !File.Exists(rcElvaliaTraderStatusBoxFolderPath + System.IO.Path.DirectorySeparatorChar + rcElvaliaStatusBoxFileName + ".csv")) return null;
+            string filePath = rcElvaliaTraderStatusBoxFolderPath + System.IO.Path.DirectorySeparatorChar + rcElvaliaStatusBoxFileName + ".csv";
+            if (!Directory.Exists(rcElvaliaTraderStatusBoxFolderPath) || !File.Exists(filePath)) return null;
 
             List<Acct> returnList = new List<Acct>();
-            using (StreamReader sr = new StreamReader(rcElvaliaTraderStatusBoxFolderPath + System.IO.Path.DirectorySeparatorChar + rcElvaliaStatusBoxFileName + ".csv"))
+            using (StreamReader sr = new StreamReader(filePath))
             {
                 while (!sr.EndOfStream)
                 {
