@@ -84,20 +84,15 @@ namespace NinjaTrader.Gui.NinjaScript
                                                 StatusBoxAddOnDesign.AcctAPDD.Find(a => a.AccountObj.Name.Equals(kvp.Key.Name));  
                                         if (acctAPDDobj != null)  
                                         {  
-                                                int index =  
-                                                        StatusBoxAddOnDesign.AcctAPDD.FindIndex(a => a.AccountObj.Name.Equals(kvp.Key.Name));  
-
                                                 if (e.AccountItem == AccountItem.UnrealizedProfitLoss && e.Value > acctAPDDobj.AcctObj.uap )  
                                                 {  
                                                         isAnyValueUpdated = true;  
                                                         acctAPDDobj.AcctObj.uap = Math.Round(e.Value, 2);  
-                                                        StatusBoxAddOnDesign.AcctAPDD[index].AcctObj.uap = acctAPDDobj.AcctObj.uap;  
                                                 }  
                                                 if (e.AccountItem == AccountItem.RealizedProfitLoss && e.Value > acctAPDDobj.AcctObj.rap)  
                                                 {  
                                                         isAnyValueUpdated = true;  
                                                         acctAPDDobj.AcctObj.rap = Math.Round(e.Value, 2);  
-                                                        StatusBoxAddOnDesign.AcctAPDD[index].AcctObj.rap = acctAPDDobj.AcctObj.rap;  
                                                 }  
                                         }  
                                 }  
