@@ -231,10 +231,6 @@ namespace NorviRa
                     isAnyAdjustment = true;
                     break;
                 }
-                else
-                {
-                    continue;
-                }
             }
             ExecuteButton.Background = new SolidColorBrush(Colors.Gray);
             if (isAnyAdjustment)
