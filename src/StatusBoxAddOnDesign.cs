@@ -298,11 +298,10 @@ namespace NorviRa
                     }
 
                     AccountAPDD acctAPDD = AcctAPDD.Find(a => a.AccountObj.Name.Equals(kvp.Key.Name));
-                    int ddIndex = CmbBxAP.SelectedIndex;
                     double currAdjustedValue = 0;
                     acctAPDD.AcctObj.IsChecked = false;
                     acctAPDD.AcctObj.IsAPAdjusted = false;
-                    switch (ddIndex)
+                    switch (CmbBxAP.SelectedIndex)
                     {
                         case 5:
                             if (isChecked)
