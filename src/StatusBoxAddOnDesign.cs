@@ -526,12 +526,6 @@ namespace NorviRa
 
                 if (!fileExists || pIsAPValueUpdated || isTradingValueChanged )
                 {
-                    if(!fileExists)
-                    {
-                        fileExists = true;
-                    }
-
-                    isTradingValueChanged = false;
                     ObservableCollection<Acct> loadCollectionData = LoadCollectionData();
                     ObservableCollection<Acct> items = null;
                     if (loadCollectionData.Count > 0)
