@@ -526,12 +526,7 @@ namespace NorviRa
 
                 if (!fileExists || pIsAPValueUpdated || isTradingValueChanged )
                 {
-                    ObservableCollection<Acct> loadCollectionData = LoadCollectionData();
-                    ObservableCollection<Acct> items = null;
-                    if (loadCollectionData.Count > 0)
-                        items = new ObservableCollection<Acct>(loadCollectionData.OrderBy(o => o.account.Name));
-                    else
-                        items = new ObservableCollection<Acct>(loadCollectionData);
+                    ObservableCollection<Acct> items = new ObservableCollection<Acct>(LoadCollectionData().OrderBy(o => o.account.Name));
 
                     using (StreamWriter sw = new StreamWriter(filePath, false))
                     {
