@@ -512,13 +512,13 @@ namespace NorviRa
                         acc.udd= CalculateDDOnAdjustment(acc.uap, currBalance);
                         acc.rdd= CalculateDDOnAdjustment(acc.rap, currBalance);
                     }
-                    AccountAPDD temp = AcctAPDD.Find(a => a.AccountObj.Name.Equals(acc.account.Name));
-                    if (temp != null)
+                    AccountAPDD acctAPDD = AcctAPDD.Find(a => a.AccountObj.Name.Equals(acc.account.Name));
+                    if (acctAPDD != null)
                     {
-                        temp.AcctObj.uap = acc.uap;
-                        temp.AcctObj.udd = acc.udd;
-                        temp.AcctObj.rap = acc.rap;
-                        temp.AcctObj.rdd = acc.rdd;
+                        acctAPDD.AcctObj.uap = acc.uap;
+                        acctAPDD.AcctObj.udd = acc.udd;
+                        acctAPDD.AcctObj.rap = acc.rap;
+                        acctAPDD.AcctObj.rdd = acc.rdd;
                     }
 
                     if (acc.udd != udd || acc.rdd != rdd) isTradingValueChanged = true;
