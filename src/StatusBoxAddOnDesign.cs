@@ -579,7 +579,7 @@ namespace NorviRa
 
                 return diff;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return -1;
             }
@@ -613,7 +613,7 @@ namespace NorviRa
 
                 return diff;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return -1;
             }
